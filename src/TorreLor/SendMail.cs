@@ -1,0 +1,51 @@
+using System;
+using System.Net;
+using System.Net.Mail;
+
+namespace TorreLor
+{
+    /// <summary>
+    /// Static fields hold the message, so threads that set them at the same moment can mix the
+    /// subject and body of different emails.
+    /// </summary>
+    class SendMail
+    {
+        public static string fromAddress { get; set; }
+        public static string toAddress { get; set; }
+        public static string host { get; set; }
+        public static string networkId { get; set; }
+        public static string networkPW { get; set; }
+        public static string subject { get; set; }
+        public static string body { get; set; } 
+
+        public static void sendMail()
+        {
+            try
+            {
+                MailMessage mail = new MailMessage();
+                SmtpClient SmtpServer = new SmtpClient();
+
+                mail.From = new MailAddress(fromAddress);
+                mail.To.Add(new MailAddress(toAddress));
+                mail.Subject = subject;
+                mail.Body = body;
+
+                // Port 587 is the SMTP submission port; SSL is not enabled here.
+                SmtpServer.Port = 587;
+                SmtpServer.Host = host;
+                SmtpServer.UseDefaultCredentials = false;
+                SmtpServer.Credentials = new System.Net.NetworkCredential(networkId, networkPW);
+                SmtpServer.DeliveryMethod = SmtpDeliveryMethod.Network;
+                 
+                SmtpServer.Send(mail);
+                SmtpServer.Dispose();
+            }
+            catch (Exception e)
+            {
+                // Every send failure is swallowed, so the callers never learn that an email was
+                // lost.
+                e.Message.ToString();
+            }
+        }
+    }
+}
