@@ -306,7 +306,7 @@ namespace Common
         {
             string tempDate = Regex.Replace(MMDDYYYY, @"[^0-9]", "");
 			
-			if (IsDateValid(tempDate))
+			if (IsDateValid(tempDate.Substring(4) + tempDate.Substring(0, 4)))
             {
                 if (tempDate.Length == 0)
                 {
