@@ -92,13 +92,13 @@ namespace Common
                             }
                             if (!string.IsNullOrEmpty(String))
                             {
-                                // agencySqlDbConn is reused for the next agency; SQLConnect
-                                // disposes it first, so this stored connection will be closed
-                                // later.
+                                // The agency keeps this connection; agencySqlDbConn is let go
+                                // so that SQLConnect does not dispose it for the next agency.
                                 hbsSystem.sqlDbConnection = agencySqlDbConn;
                                 hbsSystem.dbConnect = dataSource;
                                 hbsSystem.dbName = agencyName;
                                 aryAgencyList.Add(hbsSystem);
+                                agencySqlDbConn = null;
                             }
                         }
                         Utility.CleanupDataAccess(rdr, cmd);

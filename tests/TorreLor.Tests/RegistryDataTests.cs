@@ -4,6 +4,7 @@ using Xunit;
 
 namespace TorreLor.Tests
 {
+    [Collection("Registry")]
     public class RegistryDataTests
     {
         public RegistryDataTests()
