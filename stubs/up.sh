@@ -1,8 +1,10 @@
 # Starts the stand-ins for the Windows pieces that Mono does not run: a local Kerberos realm
-# (HBS.TEST, Debian's krb5-kdc and krb5-user) for Windows sign-in, and the SQL Server stand-in
-# (stubs/SqlServer) on 127.0.0.1:1433, serving the SQLite databases in $SQLSERVER_DATA.
-# Nothing under /etc changes: the realm's files live in $TORRELOR_STUBS/krb5.
-#   . stubs/up.sh            starts them, exports KRB5_CONFIG, KRB5CCNAME and SQLSERVER_DATA
+# (HBS.TEST, Debian's krb5-kdc and krb5-user) for Windows sign-in, the SQL Server stand-in
+# (stubs/SqlServer) on 127.0.0.1:1433, serving the SQLite databases in $SQLSERVER_DATA, and
+# Python's smtpd on 127.0.0.1:587 as the mail server, printing each message to $SMTPD_LOG.
+# The realm's files live in $TORRELOR_STUBS/krb5; the only change under /etc is the line
+# "127.0.0.1 mail.mailer.example" in /etc/hosts, added when that name is not there yet.
+#   . stubs/up.sh            starts them, exports KRB5_CONFIG, KRB5CCNAME, SQLSERVER_DATA, SMTPD_LOG
 #   bash stubs/up.sh CMD...  starts them, runs CMD with those settings, then stops them
 # stop_stubs stops what it started.
 STUBS_SOURCE=$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)
@@ -11,11 +13,12 @@ export SQLSERVER_DATA=${SQLSERVER_DATA:-$TORRELOR_STUBS/data}
 export KRB5_CONFIG=$TORRELOR_STUBS/krb5/krb5.conf
 export KRB5_KDC_PROFILE=$TORRELOR_STUBS/krb5/kdc.conf
 export KRB5CCNAME=FILE:$TORRELOR_STUBS/krb5/ccache
+export SMTPD_LOG=$TORRELOR_STUBS/smtpd.log
 KDC_PORT=${KDC_PORT:-18088}
 
 stop_stubs() {
     local pid
-    for pid in "$TORRELOR_STUBS/krb5kdc.pid" "$TORRELOR_STUBS/sqlserver.pid"; do
+    for pid in "$TORRELOR_STUBS/krb5kdc.pid" "$TORRELOR_STUBS/sqlserver.pid" "$TORRELOR_STUBS/smtpd.pid"; do
         [ -f "$pid" ] && kill "$(cat "$pid")" 2>/dev/null
         rm -f "$pid"
     done
@@ -53,6 +56,10 @@ EOF
     kadmin.local -q "addprinc -randkey MSSQLSvc/localhost" >> "$TORRELOR_STUBS/krb5.log" 2>&1 &&
     krb5kdc -P "$TORRELOR_STUBS/krb5kdc.pid" &&
     echo stub-password | kinit root > /dev/null || { echo "up.sh: Kerberos realm failed, see $TORRELOR_STUBS/krb5.log" >&2; return 1; }
+
+    grep -q "[[:space:]]mail\.mailer\.example\b" /etc/hosts || echo "127.0.0.1 mail.mailer.example" >> /etc/hosts
+    setsid python3 -u -m smtpd -n -c DebuggingServer 127.0.0.1:587 > "$SMTPD_LOG" 2>&1 < /dev/null &
+    echo $! > "$TORRELOR_STUBS/smtpd.pid"
 
     dotnet build -v q -nologo "$STUBS_SOURCE/SqlServer/SqlServer.csproj" > "$TORRELOR_STUBS/build.log" 2>&1 ||
         { echo "up.sh: SQL Server stand-in did not build, see $TORRELOR_STUBS/build.log" >&2; return 1; }

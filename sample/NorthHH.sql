@@ -1,0 +1,1 @@
+INSERT INTO Sys_System VALUES ('sClinicalFolder', '/srv/hbs/NorthHH/Clinical');
