@@ -267,15 +267,20 @@ namespace SqlServer
             Tokens reply = new Tokens();
             try
             {
-                int start = (int)BitConverter.ToUInt32(message, 0);
-                if (type == 0x01)
-                    Execute(reply, Encoding.Unicode.GetString(message, start, message.Length - start), new Dictionary<string, object>());
-                else if (type == 0x03)
-                    ExecuteRpc(reply, message, start);
-                else if (type == 0x06)
+                if (type == 0x06)
+                {
                     reply.Done(0x20, 0);
+                }
                 else
-                    throw new NotSupportedException("TDS message type 0x" + type.ToString("X2"));
+                {
+                    int start = (int)BitConverter.ToUInt32(message, 0);
+                    if (type == 0x01)
+                        Execute(reply, Encoding.Unicode.GetString(message, start, message.Length - start), new Dictionary<string, object>());
+                    else if (type == 0x03)
+                        ExecuteRpc(reply, message, start);
+                    else
+                        throw new NotSupportedException("TDS message type 0x" + type.ToString("X2"));
+                }
             }
             catch (Exception e)
             {
