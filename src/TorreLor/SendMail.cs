@@ -30,9 +30,11 @@ namespace TorreLor
                 mail.Subject = subject;
                 mail.Body = body;
 
-                // Port 587 is the SMTP submission port; SSL is not enabled here.
+                // Port 587 is the SMTP submission port; STARTTLS encrypts the session before the
+                // credentials are sent.
                 SmtpServer.Port = 587;
                 SmtpServer.Host = host;
+                SmtpServer.EnableSsl = true;
                 SmtpServer.UseDefaultCredentials = false;
                 SmtpServer.Credentials = new System.Net.NetworkCredential(networkId, networkPW);
                 SmtpServer.DeliveryMethod = SmtpDeliveryMethod.Network;

@@ -111,7 +111,7 @@ namespace TorreLor.Tests
             // The second file, in the same 12 hours, sends nothing more.
             Thread.Sleep(2000);
             Assert.Equal(before + 1, mails());
-            Assert.Contains("Location:\\t" + folder + "'", File.ReadAllText(Environment.GetEnvironmentVariable("SMTPD_LOG")));
+            Assert.Contains("Location:\t" + folder + "\n", File.ReadAllText(Environment.GetEnvironmentVariable("SMTPD_LOG")));
             Assert.InRange(DateTime.Now - regData.getTimeStamp(), TimeSpan.Zero, TimeSpan.FromMinutes(2));
         }
 
