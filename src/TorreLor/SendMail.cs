@@ -42,11 +42,10 @@ namespace TorreLor
                 SmtpServer.Send(mail);
                 SmtpServer.Dispose();
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                // Every send failure is swallowed, so the callers never learn that an email was
-                // lost.
-                e.Message.ToString();
+                // A failed send goes back to the caller, which records it in HeartBeatError.
+                throw;
             }
         }
     }

@@ -103,8 +103,22 @@ namespace TorreLor.Tests
             int before = mails();
 
             HeatBeatRegistry regData = new HeatBeatRegistry();
-            foreach (string watched in new[] { folder, folder + "missing" })
-                new Thread(new FolderScanThread { regData = regData, folderName = watched, bShouldRun = true }.StartPolling).Start();
+            string accounts = Environment.GetEnvironmentVariable("SMTPD_ACCOUNTS");
+            string account = File.ReadAllText(accounts);
+            try
+            {
+                // The mail server turns the sign-in down: the lost email is recorded.
+                File.WriteAllText(accounts, "HeartBeat@mailer.example another-password\n");
+                foreach (string watched in new[] { folder, folder + "missing" })
+                    new Thread(new FolderScanThread { regData = regData, folderName = watched, bShouldRun = true }.StartPolling).Start();
+                WaitFor(() => Read("HeartBeatError").Contains("\t ERROR - Thread failed: 535 5.7.8 Authentication credentials invalid"));
+            }
+            finally
+            {
+                File.WriteAllText(accounts, account);
+            }
+            Assert.Equal(before, mails());
+            TestRegistry.Set(Services, "HeartBeatEmailStamp", "");
             WaitFor(() => mails() > before && Read("HeartBeatError").Contains(folder + "missing"));
             Directory.CreateDirectory(folder + "missing");
 
