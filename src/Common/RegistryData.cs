@@ -69,15 +69,16 @@ namespace Common
             }
         }
         /// <summary>
-        /// Returns an empty string when the DSN has no Server value; callers use that to skip the
-        /// agency.
+        /// Returns an empty string when the DSN's key or its Server value is missing; callers use
+        /// that to skip the agency.
         /// </summary>
         public string CurrentDbConn(string dataSource)
         {
             lock (thisLock)
             {
                 string source = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\ODBC\\ODBC.INI\\" + dataSource, "Server", "No match Found - Server");
-                if (source != "No match Found - Server")
+                // GetValue gives null when the key itself is missing.
+                if (source != null && source != "No match Found - Server")
                 {
                     string connString = "MultipleActiveResultSets=True;integrated security=SSPI;data source=" + source + ";persist security info=False;";
                     return connString;
