@@ -286,6 +286,8 @@ namespace Common
 			if (!string.IsNullOrEmpty(MMDDYYYY))
 			{
                 string cleanMMDDYYYY = Regex.Replace(MMDDYYYY, @"[^0-9]", "");
+                if (cleanMMDDYYYY.Length < 8)
+                    return retVal;
 				cleanMMDDYYYY = string.Format("{0}/{1}/{2}", cleanMMDDYYYY.Substring(0, 2), cleanMMDDYYYY.Substring(2, 2), cleanMMDDYYYY.Substring(4, 4));
 							
 				if (DateTime.TryParse(cleanMMDDYYYY, out tempDate))
@@ -306,7 +308,7 @@ namespace Common
         {
             string tempDate = Regex.Replace(MMDDYYYY, @"[^0-9]", "");
 			
-			if (IsDateValid(tempDate.Substring(4) + tempDate.Substring(0, 4)))
+			if (tempDate.Length >= 8 && IsDateValid(tempDate.Substring(4) + tempDate.Substring(0, 4)))
             {
                 if (tempDate.Length == 0)
                 {
@@ -352,6 +354,8 @@ namespace Common
 		public static bool IsDateValid(string MMDDYYYY)
         {
 			DateTime convertTime;
+            if (MMDDYYYY.Length < 8)
+                return false;
             string testDate = string.Format("{0}/{1}/{2}", MMDDYYYY.Substring(0, 4), MMDDYYYY.Substring(4, 2), MMDDYYYY.Substring(6, 2));
 
             if (!DateTime.TryParse(testDate, out convertTime))

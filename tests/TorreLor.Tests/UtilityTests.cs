@@ -72,10 +72,14 @@ namespace TorreLor.Tests
             Assert.True(Utility.convertPelbeNorDate("12-25-2020", out parsed));
             Assert.Equal(new DateTime(2020, 12, 25), parsed);
             Assert.False(Utility.convertPelbeNorDate("", out parsed));
+            // Fewer than eight digits are no date.
+            Assert.False(Utility.convertPelbeNorDate("1/2/20", out parsed));
 
             string yyyymmdd = "2020-12-25";
             Assert.True(Utility.FormatDate2(ref yyyymmdd));
             Assert.Equal("2020/12/25", yyyymmdd);
+            yyyymmdd = "2020-12";
+            Assert.False(Utility.FormatDate2(ref yyyymmdd));
             Assert.True(Utility.IsDateValid("20200229"));
             Assert.False(Utility.IsDateValid("20210229"));
             Assert.Equal(new DateTime(1899, 12, 31), Utility.TryDateParse("not a date"));
@@ -92,6 +96,9 @@ namespace TorreLor.Tests
             date = "13/45/2020";
             Assert.False(Utility.FormatDate(ref date));
             Assert.Equal("13/45/2020", date);
+
+            date = "";
+            Assert.False(Utility.FormatDate(ref date));
         }
 
         [Fact]
