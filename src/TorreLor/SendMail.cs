@@ -22,25 +22,25 @@ namespace TorreLor
         {
             try
             {
-                MailMessage mail = new MailMessage();
-                SmtpClient SmtpServer = new SmtpClient();
+                using (MailMessage mail = new MailMessage())
+                using (SmtpClient SmtpServer = new SmtpClient())
+                {
+                    mail.From = new MailAddress(fromAddress);
+                    mail.To.Add(new MailAddress(toAddress));
+                    mail.Subject = subject;
+                    mail.Body = body;
 
-                mail.From = new MailAddress(fromAddress);
-                mail.To.Add(new MailAddress(toAddress));
-                mail.Subject = subject;
-                mail.Body = body;
+                    // Port 587 is the SMTP submission port; STARTTLS encrypts the session before
+                    // the credentials are sent.
+                    SmtpServer.Port = 587;
+                    SmtpServer.Host = host;
+                    SmtpServer.EnableSsl = true;
+                    SmtpServer.UseDefaultCredentials = false;
+                    SmtpServer.Credentials = new System.Net.NetworkCredential(networkId, networkPW);
+                    SmtpServer.DeliveryMethod = SmtpDeliveryMethod.Network;
 
-                // Port 587 is the SMTP submission port; STARTTLS encrypts the session before the
-                // credentials are sent.
-                SmtpServer.Port = 587;
-                SmtpServer.Host = host;
-                SmtpServer.EnableSsl = true;
-                SmtpServer.UseDefaultCredentials = false;
-                SmtpServer.Credentials = new System.Net.NetworkCredential(networkId, networkPW);
-                SmtpServer.DeliveryMethod = SmtpDeliveryMethod.Network;
-                 
-                SmtpServer.Send(mail);
-                SmtpServer.Dispose();
+                    SmtpServer.Send(mail);
+                }
             }
             catch (Exception)
             {
