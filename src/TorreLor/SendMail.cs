@@ -5,11 +5,12 @@ using System.Net.Mail;
 namespace TorreLor
 {
     /// <summary>
-    /// Static fields hold the message, so threads that set them at the same moment can mix the
-    /// subject and body of different emails.
+    /// Static fields hold the message; a caller sets them and sends while it holds thisLock, so
+    /// threads do not mix the subject and body of different emails.
     /// </summary>
     class SendMail
     {
+        public static readonly object thisLock = new object();
         public static string fromAddress { get; set; }
         public static string toAddress { get; set; }
         public static string host { get; set; }

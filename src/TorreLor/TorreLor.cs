@@ -224,19 +224,22 @@ namespace TorreLor
                         // hours before the next try.
                         regData.updateTimeStamp();
                         // Files waiting past the limit, we send an email.
-                        SendMail.fromAddress = "HeartBeat@mailer.example";
-                        SendMail.toAddress = "ITSupport@mailer.example";
-                        SendMail.host = "mail.mailer.example";
-                        SendMail.networkId = "HeartBeat@mailer.example";
-                        SendMail.networkPW = "<SMTP_PASSWORD>";
-                        SendMail.subject = string.Format("Server {0} has export files waiting.", machineInternal);
-                        SendMail.body = string.Format("Server:\t{0} / {1}\nLocation:\t{2}\nContains files not imported for over {3} minutes\n\nCurrent Time:\t{4}",
-                            machineInternal,
-                            dnsValue, 
-                            file.DirectoryName,
-                            fileAgeLimit,
-                            DateTime.Now);
-                        SendMail.sendMail();
+                        lock (SendMail.thisLock)
+                        {
+                            SendMail.fromAddress = "HeartBeat@mailer.example";
+                            SendMail.toAddress = "ITSupport@mailer.example";
+                            SendMail.host = "mail.mailer.example";
+                            SendMail.networkId = "HeartBeat@mailer.example";
+                            SendMail.networkPW = "<SMTP_PASSWORD>";
+                            SendMail.subject = string.Format("Server {0} has export files waiting.", machineInternal);
+                            SendMail.body = string.Format("Server:\t{0} / {1}\nLocation:\t{2}\nContains files not imported for over {3} minutes\n\nCurrent Time:\t{4}",
+                                machineInternal,
+                                dnsValue, 
+                                file.DirectoryName,
+                                fileAgeLimit,
+                                DateTime.Now);
+                            SendMail.sendMail();
+                        }
                     }
                 }
             }
@@ -307,14 +310,17 @@ namespace TorreLor
                         subject = string.Format("{0} on {1} is not running", serviceName, machineInternal);
                         body = string.Format("{0} on {1} / {2} is not running as of {3}", serviceName, machineInternal, dnsValue, DateTime.Now);
                     }
-                    SendMail.fromAddress = "HeartBeat@mailer.example";
-                    SendMail.toAddress = "ITSupport@mailer.example";
-                    SendMail.host = "mail.mailer.example";
-                    SendMail.networkId = "HeartBeat@mailer.example";
-                    SendMail.networkPW = "<SMTP_PASSWORD>";
-                    SendMail.subject = subject;
-                    SendMail.body = body;
-                    SendMail.sendMail();
+                    lock (SendMail.thisLock)
+                    {
+                        SendMail.fromAddress = "HeartBeat@mailer.example";
+                        SendMail.toAddress = "ITSupport@mailer.example";
+                        SendMail.host = "mail.mailer.example";
+                        SendMail.networkId = "HeartBeat@mailer.example";
+                        SendMail.networkPW = "<SMTP_PASSWORD>";
+                        SendMail.subject = subject;
+                        SendMail.body = body;
+                        SendMail.sendMail();
+                    }
                 }
                 controller.Clear();
             }
