@@ -147,14 +147,12 @@ namespace Common
                             xmlData += line;
                         }
                     }
+                    // Deleted only once it is read, so a failed read loses nothing.
+                    File.Delete(path);
                 }
                 catch (Exception e)
                 {
-                    Utility.writeLog(path, "ExportLog.txt", "ReadXmlFromFile: " + e.Message);
-                }
-                finally
-                {
-                    File.Delete(path);
+                    Utility.writeLog(Path.GetDirectoryName(path) + Path.DirectorySeparatorChar, "ExportLog.txt", "ReadXmlFromFile: " + e.Message);
                 }
             }
         }
@@ -187,7 +185,7 @@ namespace Common
                 }
                 catch (Exception e)
                 {
-                    Utility.writeLog(path, "ExportLog.txt", "ReadXmlFromFile: " + e.Message);
+                    Utility.writeLog(Path.GetDirectoryName(path) + Path.DirectorySeparatorChar, "ExportLog.txt", "ReadXmlFromFile: " + e.Message);
                 }
 
                 doc.LoadXml(xmlData);
