@@ -25,7 +25,7 @@ namespace TorreLor
         public FolderScanThread[] hbFolderScan;
         private System.ComponentModel.IContainer components = null;
         private Collection<Common.HBSSystem> agencyList = new Collection<Common.HBSSystem>();
-        private HeatBeatRegistry regData = new HeatBeatRegistry();
+        private HeartBeatRegistry regData = new HeartBeatRegistry();
         object thisLock = new Object();
 
         public TorreLor()
@@ -185,7 +185,7 @@ namespace TorreLor
         System.Timers.Timer aTimer;
         string machineInternal;
         string dnsValue;
-        public HeatBeatRegistry regData;
+        public HeartBeatRegistry regData;
         public bool bShouldRun;
         public string folderName;
         object thisLock = new Object();
@@ -205,7 +205,7 @@ namespace TorreLor
             aTimer.Elapsed += (s, e) => EnsureRunningService(machineInternal, dnsValue, folderName, regData);
             aTimer.Start();
         }
-        private static void EnsureRunningService(string machineInternal, string dnsValue, string folderName, HeatBeatRegistry regData)
+        private static void EnsureRunningService(string machineInternal, string dnsValue, string folderName, HeartBeatRegistry regData)
         {
             int fileAgeLimit = Convert.ToInt32(regData.HeartBeatMaxFileAge);
             try
@@ -260,7 +260,7 @@ namespace TorreLor
         string dnsValue;
         System.Timers.Timer aTimer;
         object thisLock = new Object();
-        public HeatBeatRegistry regData;
+        public HeartBeatRegistry regData;
         public bool bShouldRun;
         public string serviceName;
         public string machineName;
@@ -281,7 +281,7 @@ namespace TorreLor
             aTimer.Start();
         }
 
-        private static void EnsureRunningService(string serviceName, string machineInternal, string dnsValue, HeatBeatRegistry regData)
+        private static void EnsureRunningService(string serviceName, string machineInternal, string dnsValue, HeartBeatRegistry regData)
         {
             try
             {

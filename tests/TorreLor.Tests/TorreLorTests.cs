@@ -102,7 +102,7 @@ namespace TorreLor.Tests
             Func<int> mails = () => File.ReadAllText(Environment.GetEnvironmentVariable("SMTPD_LOG")).Split(new[] { subject }, StringSplitOptions.None).Length - 1;
             int before = mails();
 
-            HeatBeatRegistry regData = new HeatBeatRegistry();
+            HeartBeatRegistry regData = new HeartBeatRegistry();
             string accounts = Environment.GetEnvironmentVariable("SMTPD_ACCOUNTS");
             string account = File.ReadAllText(accounts);
             try
@@ -134,7 +134,7 @@ namespace TorreLor.Tests
         {
             TestRegistry.Set(Services, "HeartBeatTimer", "1");
             TestRegistry.Set(Services, "HeartBeatError", "");
-            new Thread(new TorreLorThread { regData = new HeatBeatRegistry(), serviceName = "WinSSHD", bShouldRun = true }.StartPolling).Start();
+            new Thread(new TorreLorThread { regData = new HeartBeatRegistry(), serviceName = "WinSSHD", bShouldRun = true }.StartPolling).Start();
             // Mono has no service control manager: GetServices throws on every tick.
             WaitFor(() => Read("HeartBeatError").EndsWith("\t ERROR - Thread failed: The method or operation is not implemented."));
         }

@@ -7,15 +7,15 @@ namespace TorreLor
     /// Registry access for the heartbeat settings; regPath points at the HBSServices key so readReg
     /// and writeReg use it.
     /// </summary>
-    public class HeatBeatRegistry : Common.RegistryData
+    public class HeartBeatRegistry : Common.RegistryData
     {
         /// <summary>
-        /// This field hides the base regBasePath, so the overrides below use the HBSServices key
-        /// rather than the Telephony one.
+        /// The base class keeps its Telephony regBasePath private; the overrides below use this
+        /// HBSServices key.
         /// </summary>
         string regBasePath = "HKEY_LOCAL_MACHINE\\SOFTWARE\\EvvaVex\\HBS\\Preferences\\HBSServices";
 
-        public HeatBeatRegistry()
+        public HeartBeatRegistry()
         {
             // Set public variables for the interface class.
             regPath = regBasePath;
