@@ -26,7 +26,7 @@ namespace Common
         public int findAgencies(ref Collection<HBSSystem> aryAgencyList)
         {
             string query;
-            string String;
+            string text;
             // The collection of Datanames, and DataSources.
             Hashtable agencyHash = new Hashtable();
 
@@ -60,7 +60,7 @@ namespace Common
                 // For each agency find the sClinicalFolder path.
                 foreach (string agencyName in agencyHash.Keys)
                 {
-                    String = string.Empty;
+                    text = string.Empty;
                     // Without a sysValue prefix no agency is loaded.
                     if (string.IsNullOrEmpty(sysValue)) break;
                     string dataSource = regData.CurrentDbConn(agencyHash[agencyName].ToString());
@@ -84,13 +84,13 @@ namespace Common
                             while (rdr.Read())
                             {
                                 // Check that we actually have a sClinicalFolder string.
-                                String = (rdr["text"] as String ?? "NULL").Trim();
-                                // An empty text ends the read, and String stays empty, so the
+                                text = (rdr["text"] as String ?? "NULL").Trim();
+                                // An empty text ends the read, and text stays empty, so the
                                 // agency is left out.
-                                if(string.IsNullOrEmpty(String)) break;
-                                hbsSystem.systemList.Add((rdr["description"] as String ?? "NULL").Trim(), String);
+                                if(string.IsNullOrEmpty(text)) break;
+                                hbsSystem.systemList.Add((rdr["description"] as String ?? "NULL").Trim(), text);
                             }
-                            if (!string.IsNullOrEmpty(String))
+                            if (!string.IsNullOrEmpty(text))
                             {
                                 // The agency keeps this connection; agencySqlDbConn is let go
                                 // so that SQLConnect does not dispose it for the next agency.
