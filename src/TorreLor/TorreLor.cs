@@ -202,10 +202,10 @@ namespace TorreLor
 
             // Interval in ms: with the default of 10 minutes that is 1 * 60000 * 10 = 600000.
             aTimer = new System.Timers.Timer(1 * MINUTE * timer);
-            aTimer.Elapsed += (s, e) => EnsureRunningService(machineInternal, dnsValue, folderName, regData);
+            aTimer.Elapsed += (s, e) => ScanFolder(machineInternal, dnsValue, folderName, regData);
             aTimer.Start();
         }
-        private static void EnsureRunningService(string machineInternal, string dnsValue, string folderName, HeartBeatRegistry regData)
+        private static void ScanFolder(string machineInternal, string dnsValue, string folderName, HeartBeatRegistry regData)
         {
             int fileAgeLimit = Convert.ToInt32(regData.HeartBeatMaxFileAge);
             try
