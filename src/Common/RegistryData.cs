@@ -21,11 +21,9 @@ namespace Common
             {
                 lock (thisLock)
                 {
-                    string strValue;
                     // When the value is missing the sentinel text comes back instead of null, so
                     // callers get a non-empty string either way.
-                    strValue = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\EvvaVex\\HBS\\CurrentConfig\\", "DefaultDataSource", "No match Found - DefaultDataSource");
-                    return strValue;
+                    return (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\EvvaVex\\HBS\\CurrentConfig\\", "DefaultDataSource", "No match Found - DefaultDataSource");
                 }
             }
         }
@@ -35,9 +33,7 @@ namespace Common
             {
                 lock (thisLock)
                 {
-                    string strValue;
-                    strValue = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\EvvaVex\\HBS\\CurrentConfig\\", "DefaultDatabase", "No match Found - DefaultDatabase");
-                    return strValue;
+                    return (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\EvvaVex\\HBS\\CurrentConfig\\", "DefaultDatabase", "No match Found - DefaultDatabase");
                 }
             }
         }
@@ -47,11 +43,9 @@ namespace Common
             {
                 lock (thisLock)
                 {
-                    string strValue;
                     // The server name comes from the ODBC DSN whose name is held in
                     // DefaultDataSource, so both keys must exist for a real server.
-                    strValue = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\ODBC\\ODBC.INI\\" + DefaultDataSource, "Server", "No match Found - Server");
-                    return strValue;
+                    return (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\ODBC\\ODBC.INI\\" + DefaultDataSource, "Server", "No match Found - Server");
                 }
             }
         }
@@ -63,8 +57,7 @@ namespace Common
                 {
                     // The string ends with ';' so a caller can append "initial catalog=..."
                     // directly, as SQLConnect does.
-                    string connString = "MultipleActiveResultSets=True;integrated security=SSPI;data source=" + DataSource + ";persist security info=False;";
-                    return connString;
+                    return "MultipleActiveResultSets=True;integrated security=SSPI;data source=" + DataSource + ";persist security info=False;";
                 }
             }
         }
@@ -80,8 +73,7 @@ namespace Common
                 // GetValue gives null when the key itself is missing.
                 if (source != null && source != "No match Found - Server")
                 {
-                    string connString = "MultipleActiveResultSets=True;integrated security=SSPI;data source=" + source + ";persist security info=False;";
-                    return connString;
+                    return "MultipleActiveResultSets=True;integrated security=SSPI;data source=" + source + ";persist security info=False;";
                 }
                 return "";
             }

@@ -122,8 +122,7 @@ namespace Common
         public static FileInfo[] listDirFiles(string dirName, string fileType)
         {
             DirectoryInfo dir = new DirectoryInfo(dirName);
-            FileInfo[] fList = dir.GetFiles(fileType);
-            return fList;
+            return dir.GetFiles(fileType);
         }
 
 		/// <summary>

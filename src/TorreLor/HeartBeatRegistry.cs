@@ -26,9 +26,7 @@ namespace TorreLor
             {
                 lock (thisLock)
                 {
-                    string strValue;
-                    strValue = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\EvvaVex\\HBS\\Preferences\\HBSServices\\", "HeartBeat", "(HeartBeat DNS Value Missing)");
-                    return strValue;
+                    return (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\EvvaVex\\HBS\\Preferences\\HBSServices\\", "HeartBeat", "(HeartBeat DNS Value Missing)");
                 }
             }
         }
@@ -39,11 +37,9 @@ namespace TorreLor
             {
                 lock (thisLock)
                 {
-                    string strValue;
                     // Polling interval in minutes, held as a string; "10" is used when the value
                     // is absent.
-                    strValue = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\EvvaVex\\HBS\\Preferences\\HBSServices\\", "HeartBeatTimer", "10");
-                    return strValue;
+                    return (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\EvvaVex\\HBS\\Preferences\\HBSServices\\", "HeartBeatTimer", "10");
                 }
             }
         }
@@ -53,10 +49,8 @@ namespace TorreLor
             {
                 lock (thisLock)
                 {
-                    string strValue;
                     // Minutes an export file may wait before an email is sent; defaults to "5".
-                    strValue = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\EvvaVex\\HBS\\Preferences\\HBSServices\\", "HeartBeatMaxFileAge", "5");
-                    return strValue;
+                    return (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\EvvaVex\\HBS\\Preferences\\HBSServices\\", "HeartBeatMaxFileAge", "5");
                 }
             }
         }
