@@ -6,7 +6,8 @@ namespace TorreLor
 {
     /// <summary>
     /// Static fields hold the message; a caller sets them and sends while it holds thisLock, so
-    /// threads do not mix the subject and body of different emails.
+    /// threads do not mix the subject and body of different emails. A failed send throws to the
+    /// caller, which records it in HeartBeatError.
     /// </summary>
     class SendMail
     {
@@ -21,32 +22,24 @@ namespace TorreLor
 
         public static void sendMail()
         {
-            try
+            using (MailMessage mail = new MailMessage())
+            using (SmtpClient SmtpServer = new SmtpClient())
             {
-                using (MailMessage mail = new MailMessage())
-                using (SmtpClient SmtpServer = new SmtpClient())
-                {
-                    mail.From = new MailAddress(fromAddress);
-                    mail.To.Add(new MailAddress(toAddress));
-                    mail.Subject = subject;
-                    mail.Body = body;
+                mail.From = new MailAddress(fromAddress);
+                mail.To.Add(new MailAddress(toAddress));
+                mail.Subject = subject;
+                mail.Body = body;
 
-                    // Port 587 is the SMTP submission port; STARTTLS encrypts the session before
-                    // the credentials are sent.
-                    SmtpServer.Port = 587;
-                    SmtpServer.Host = host;
-                    SmtpServer.EnableSsl = true;
-                    SmtpServer.UseDefaultCredentials = false;
-                    SmtpServer.Credentials = new System.Net.NetworkCredential(networkId, networkPW);
-                    SmtpServer.DeliveryMethod = SmtpDeliveryMethod.Network;
+                // Port 587 is the SMTP submission port; STARTTLS encrypts the session before
+                // the credentials are sent.
+                SmtpServer.Port = 587;
+                SmtpServer.Host = host;
+                SmtpServer.EnableSsl = true;
+                SmtpServer.UseDefaultCredentials = false;
+                SmtpServer.Credentials = new NetworkCredential(networkId, networkPW);
+                SmtpServer.DeliveryMethod = SmtpDeliveryMethod.Network;
 
-                    SmtpServer.Send(mail);
-                }
-            }
-            catch (Exception)
-            {
-                // A failed send goes back to the caller, which records it in HeartBeatError.
-                throw;
+                SmtpServer.Send(mail);
             }
         }
     }
